@@ -168,7 +168,7 @@ sealed partial class Backend
                 bytes = ChannelGet(part.Version, "ChestGUI.dll") ?? throw new Exception("ChestGUI.dll " + part.Version + " is not on the update channel");
                 // Both the length and the SHA-256 must match. The hash is lowercased before
                 // comparing, so f.Sha must be lowercase hex for any download to pass.
-                if (bytes.Length != f.Length || Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant() != f.Sha)
+                if (bytes.Length != f.Size || Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant() != f.Sha)
                     return Resp.Text(502, "The downloaded ChestGUI.dll is not the signed " + part.Version + " release file. Nothing was written.");
             }
             else bytes = File.ReadAllBytes(missing.From);

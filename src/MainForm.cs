@@ -235,7 +235,7 @@ internal sealed class MainForm : Form
             if (headers.TryGetValue("origin", out var po) && po.Length > 0
                 && !string.Equals(po, Origin, StringComparison.OrdinalIgnoreCase))
             { e.Response = Make(403, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("not from the editor")); return; }
-            byte[]? body = Backend.ReadLimited(e.Request.Content);
+            byte[]? body = Backend.ReadLimited(e.Request.Content, -1);
             // A null from ReadLimited means the body was over the limit.
             if (body == null) { e.Response = Make(413, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("request body too large")); return; }
             if (Backend.Slow(path))
