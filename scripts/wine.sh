@@ -1,0 +1,9 @@
+# Sourced by test.sh and start.sh: Wine, Xvfb and this project's own Wine prefix, set up where missing.
+sudo=""; [ "$(id -u)" = 0 ] || sudo=sudo
+if ! command -v wine >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v xauth >/dev/null; then
+  $sudo apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq wine wine64 xvfb xauth >/dev/null
+fi
+export WINEPREFIX="${WINEPREFIX:-$PWD/out/wineprefix}" WINEDLLOVERRIDES="mshtml=" WINEDEBUG=-all
+# wineboot returns before the prefix is ready: wait for its server to finish
+if [ ! -f "$WINEPREFIX/system.reg" ]; then wineboot -i >/dev/null 2>&1 || true; wineserver -w; fi

@@ -1,0 +1,8 @@
+#!/usr/bin/env bash
+# Builds the editor and its tests for Windows and runs the tests under Wine.
+set -euo pipefail
+cd "$(dirname "$0")"
+. scripts/wine.sh
+dotnet publish src -c Release -o out/editor --nologo -v q
+dotnet publish tests -c Release -o out/tests --nologo -v q
+wine out/tests/Tests.exe "$@"
