@@ -9,6 +9,7 @@ export WINEPREFIX="${WINEPREFIX:-$PWD/out/wineprefix}" WINEDLLOVERRIDES="mshtml=
 # wineboot returns before the prefix is ready: wait for its server to finish
 # The window's text asks for Segoe UI, which Wine lacks: without a stand-in font its GDI+ finds none.
 if [ ! -f "$WINEPREFIX/system.reg" ]; then
+  mkdir -p "$(dirname "$WINEPREFIX")"
   wineboot -i >/dev/null 2>&1 || true
   wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v 'Segoe UI' /d 'Liberation Sans' /f >/dev/null 2>&1
   wineserver -w
