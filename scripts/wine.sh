@@ -6,8 +6,8 @@ if ! command -v wine >/dev/null || ! command -v xvfb-run >/dev/null || ! command
   DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq wine wine64 xvfb xauth fonts-liberation >/dev/null
 fi
 export WINEPREFIX="${WINEPREFIX:-$PWD/out/wineprefix}" WINEDLLOVERRIDES="mshtml=" WINEDEBUG=-all
-# wineboot returns before the prefix is ready: wait for its server to finish
 # The window's text asks for Segoe UI, which Wine lacks: without a stand-in font its GDI+ finds none.
+# wineboot returns before the prefix is ready: wait for its server to finish.
 if [ ! -f "$WINEPREFIX/system.reg" ]; then
   mkdir -p "$(dirname "$WINEPREFIX")"
   wineboot -i >/dev/null 2>&1 || true
