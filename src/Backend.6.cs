@@ -153,7 +153,7 @@ internal sealed partial class Backend
                 // Clearing is handled before the shape check, so it needs no doc, path or nonce.
                 if ((bool?)draftReq?["clear"] == true)
                 {
-                    File.Delete(draftFile);
+                    if (File.Exists(draftFile)) File.Delete(draftFile);
                     return Resp.Json(200, "{}");
                 }
                 if (draftReq is not JsonObject draft || draft["doc"] == null || draft["path"] == null || draft["nonce"] == null)
