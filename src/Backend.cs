@@ -156,7 +156,7 @@ internal sealed partial class Backend
     // already renamed to "(old ...)" are left out.
     internal List<(string folder, string version)> OldCopies()
     {
-        var found = new List<(string, string)>();
+        var found = new List<(string folder, string version)>();
         // With no install source the compare value is empty, so every bundle found is listed.
         string? source = InstallSource is null ? "" : DllVersion(Path.Combine(InstallSource, "ChestGUI.dll"));
         // Roots come from both the linked folder and the exe; the same root twice, in any letter
@@ -172,13 +172,13 @@ internal sealed partial class Backend
             {
                 // The " (old " marker is how a bundle that was already set aside is recognised.
                 if (Path.GetFileName(dir).Contains(" (old ")) continue;
-                string ex = Path.Combine(dir, "Editor", "ChestGUI-Editor.exe");
-                if (!File.Exists(ex)) continue;
+                string exe = Path.Combine(dir, "Editor", "ChestGUI-Editor.exe");
+                if (!File.Exists(exe)) continue;
                 string version = DllVersion(Path.Combine(dir, "Plugin", "ChestGUI", "ChestGUI.dll"));
                 // A bundle at or above the source version is skipped. When either version is
                 // unknown (empty), the bundle is listed.
                 if (version.Length > 0 && source.Length > 0 && VersionCmp(version, source) >= 0) continue;
-                if (!found.Any(x => string.Equals(x.Item1, dir, StringComparison.OrdinalIgnoreCase)))
+                if (!found.Any(x => string.Equals(x.folder, dir, StringComparison.OrdinalIgnoreCase)))
                     found.Add((dir, version));
             }
         }
@@ -342,11 +342,11 @@ internal sealed partial class Backend
             }
             // Page calls must carry x-chestgui with exactly "1"; every endpoint except /api/hello
             // checks it.
-            bool releaseAware = headers.TryGetValue("x-chestgui", out string? tag) && tag == "1";
+            bool fromEditor = headers.TryGetValue("x-chestgui", out string? tag) && tag == "1";
             if (path is "/api/discover" or "/api/shortcut" or "/api/vcredist" or "/api/old-copy" or "/api/install" or "/api/link" or "/api/home" or "/api/verify" or "/api/fix-place")
             {
                 // Dashboard actions change state, so only POST is accepted.
-                if (!releaseAware || method != "POST") return Resp.Text(403, "not from the editor");
+                if (!fromEditor || method != "POST") return Resp.Text(403, "not from the editor");
                 // Only /api/home needs a linked folder; the other dashboard actions work before
                 // one is linked.
                 if (_plugin is null && path == "/api/home") return Resp.Text(409, "no server is linked yet");
@@ -356,28 +356,28 @@ internal sealed partial class Backend
             if (_plugin is null && path != "/api/pick-folder") return Resp.Text(409, "no server is linked yet");
             if (path is "/api/release" or "/api/latest" or "/api/editor/update" or "/api/draft" or "/api/editor/ok")
             {
-                if (!releaseAware) return Resp.Text(403, "not from the editor");
+                if (!fromEditor) return Resp.Text(403, "not from the editor");
                 return Update(method, path, body);
             }
             // Registry, files, config writes and licenses: same editor-only rule as the downloads above.
             if (path.StartsWith("/api/servers") || path == "/api/publish" || path == "/api/profiles" || path == "/api/license/remove")
             {
-                if (!releaseAware) return Resp.Text(403, "not from the editor");
+                if (!fromEditor) return Resp.Text(403, "not from the editor");
                 return Servers(method, path, body);
             }
             if (path == "/api/pick-folder")
             {
-                if (!releaseAware || method != "POST") return Resp.Text(403, "not from the editor");
+                if (!fromEditor || method != "POST") return Resp.Text(403, "not from the editor");
                 return PickFolder(body);
             }
             if (path == "/api/storage-secret")
             {
-                if (!releaseAware || method != "POST") return Resp.Text(403, "not from the editor");
+                if (!fromEditor || method != "POST") return Resp.Text(403, "not from the editor");
                 return StorageSecret(body);
             }
             if (path.StartsWith("/fs/") || path.StartsWith("/cluster/"))
             {
-                if (!releaseAware) return Resp.Text(403, "not from the editor");
+                if (!fromEditor) return Resp.Text(403, "not from the editor");
                 bool cluster = path.StartsWith("/cluster/");
                 string? root = cluster ? ClusterDir() : _plugin;
                 if (root is null) return Resp.Text(404, "no cluster folder");
