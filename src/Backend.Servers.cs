@@ -202,8 +202,8 @@ internal sealed partial class Backend
 			if (name is null || !known.Contains(name)) return Resp.Text(403, "not a server of the list");
 			var dll = Path.Combine(name, "ChestGUI.dll");
 			var off = dll + ".off";
-			var doff = dll + ".ArkApi";
-			var doffOff = doff + ".off";
+			var staged = dll + ".ArkApi";
+			var stagedOff = staged + ".off";
 			var switchFile = Path.Combine(name, "passive.json");
 			NoLink(switchFile); // The switch is part of the same disable, so it must not resolve away of the folder either
 			// Keeping the switch only marks it acknowledged
@@ -211,7 +211,7 @@ internal sealed partial class Backend
 			{
 				if (ReadSwitch(name) is not JsonObject kept) return Resp.Text(409, "there is no switch to keep");
 				kept["ack"] = true;
-				AtomicWrite(switchFile, System.Text.Encoding.UTF8.GetBytes(kept.ToJsonString()));
+				AtomicWrite(switchFile, Encoding.UTF8.GetBytes(kept.ToJsonString()));
 				return Resp.Json(200, new JsonObject { ["server"] = Describe(name, false) }.ToJsonString());
 			}
 			var on = (bool?)doc?["on"] == true;
@@ -226,10 +226,10 @@ internal sealed partial class Backend
 				if (!on)
 				{
 					// Bring the whole module down: dll, dll.ArkApi, and the switch file marked acknowledged
-					if (File.Exists(doff)) File.Move(doff, doffOff, true);
+					if (File.Exists(staged)) File.Move(staged, stagedOff, true);
 					// No overwrite is needed: the check above ensures ChestGUI.dll.off is absent.
 					if (File.Exists(dll)) File.Move(dll, off);
-					AtomicWrite(switchFile, System.Text.Encoding.UTF8.GetBytes(new JsonObject { ["why"] = "admin", ["version"] = "", ["note"] = "turned off in the editor", ["at"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["ack"] = true }.ToJsonString()));
+					AtomicWrite(switchFile, Encoding.UTF8.GetBytes(new JsonObject { ["why"] = "admin", ["version"] = "", ["note"] = "turned off in the editor", ["at"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["ack"] = true }.ToJsonString()));
 				}
 				else
 				{
@@ -237,7 +237,7 @@ internal sealed partial class Backend
 					if (File.Exists(off)) File.Move(off, dll);
 					// An existing dll.ArkApi is kept; the .off copy is restored only into an empty
 					// place.
-					if (File.Exists(doffOff) && !File.Exists(doff)) File.Move(doffOff, doff);
+					if (File.Exists(stagedOff) && !File.Exists(staged)) File.Move(stagedOff, staged);
 					if (File.Exists(switchFile)) File.Delete(switchFile);
 				}
 			}
