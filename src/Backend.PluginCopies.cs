@@ -79,11 +79,11 @@ internal sealed partial class Backend
     {
         // Missing parts count as 0, so "1.2" equals "1.2.0". "12.2.2" is before "12.10.0" because
         // 2 < 10.
-        int[] An = a.Split('.').Select(t => int.TryParse(t, out var n) ? n : 0).ToArray();
-        int[] Bn = b.Split('.').Select(t => int.TryParse(t, out var n) ? n : 0).ToArray();
-        for (int i = 0; i < Math.Max(An.Length, Bn.Length); i++)
+        int[] aParts = a.Split('.').Select(t => int.TryParse(t, out var n) ? n : 0).ToArray();
+        int[] bParts = b.Split('.').Select(t => int.TryParse(t, out var n) ? n : 0).ToArray();
+        for (int i = 0; i < Math.Max(aParts.Length, bParts.Length); i++)
         {
-            int c = (i < An.Length ? An[i] : 0).CompareTo(i < Bn.Length ? Bn[i] : 0);
+            int c = (i < aParts.Length ? aParts[i] : 0).CompareTo(i < bParts.Length ? bParts[i] : 0);
             if (c != 0) return c;
         }
         return 0;
@@ -135,7 +135,7 @@ internal sealed partial class Backend
             FileSystemInfo? info = File.Exists(cur)
                 ? new FileInfo(cur)
                 : new DirectoryInfo(cur);
-            if (info != null && info.Exists && ((FileAttributes)info.Attributes).HasFlag(FileAttributes.ReparsePoint))
+            if (info != null && info.Exists && info.Attributes.HasFlag(FileAttributes.ReparsePoint))
                 return cur;
             cur = Path.GetDirectoryName(cur);
         }
@@ -167,8 +167,7 @@ internal sealed partial class Backend
         var busy = Waiting(dest);
         if (busy != null) return Resp.Text(400, busy);
         // Solo las copias por detrás: una igual o más nueva no se toca nunca.
-        var old = Outdated(dest);
-        if (!old) return Resp.Text(400, "ChestGUI on this server is not older than the one of this editor.");
+        if (!Outdated(dest)) return Resp.Text(400, "ChestGUI on this server is not older than the one of this editor.");
         var src = InstallSource;
         var have = ServerVersion(dest);   // lo que va a quedar en la copia de seguridad
 
@@ -260,23 +259,23 @@ internal sealed partial class Backend
         var upd = Path.Combine(dest, "update.json");
         var oldUpd = File.Exists(upd) ? File.ReadAllBytes(upd) : null;
 
-        var ipv = Path.Combine(dest, "PluginInfo.json.previous");
-        var oldIpv = File.Exists(ipv) ? File.ReadAllBytes(ipv) : null;
+        var infoPrevious = Path.Combine(dest, "PluginInfo.json.previous");
+        var oldInfoPrevious = File.Exists(infoPrevious) ? File.ReadAllBytes(infoPrevious) : null;
 
         try
         {
             Directory.CreateDirectory(bakTmp);
-            // newDll holds the server's current ChestGUI.dll, read before the loop below can
+            // oldDll holds the server's current ChestGUI.dll, read before the loop below can
             // overwrite it. It becomes ChestGUI.dll.previous, and its hash is recorded as
             // prevSha256.
-            var newDll = File.ReadAllBytes(Path.Combine(dest, "ChestGUI.dll"));
-            SafeWrite(previous, newDll);
-            var vip = Path.Combine(dest, "PluginInfo.json");
-            if (File.Exists(vip))
+            var oldDll = File.ReadAllBytes(Path.Combine(dest, "ChestGUI.dll"));
+            SafeWrite(previous, oldDll);
+            var info = Path.Combine(dest, "PluginInfo.json");
+            if (File.Exists(info))
             {
-                var viOld = File.ReadAllText(vip);
+                var infoText = File.ReadAllText(info);
                 // If PluginInfoWith gives null, the unchanged text is kept.
-                SafeWrite(ipv, Encoding.UTF8.GetBytes(PluginInfoWith(viOld, have) ?? viOld));
+                SafeWrite(infoPrevious, Encoding.UTF8.GetBytes(PluginInfoWith(infoText, have) ?? infoText));
             }
 
             foreach (var f in changed)
@@ -302,7 +301,7 @@ internal sealed partial class Backend
                 Encoding.UTF8.GetBytes(new JsonObject
                 {
                     ["v"] = offer, ["sha256"] = dllSha, ["from"] = have,
-                    ["prevSha256"] = Convert.ToHexString(SHA256.HashData(newDll)).ToLowerInvariant(), ["by"] = "editor",
+                    ["prevSha256"] = Convert.ToHexString(SHA256.HashData(oldDll)).ToLowerInvariant(), ["by"] = "editor",
                 }.ToJsonString()));
         }
         catch (Exception e)
@@ -314,7 +313,7 @@ internal sealed partial class Backend
             foreach (var p in addedPaths) try { File.Delete(p); } catch {}
             try { if (oldPrev != null) File.WriteAllBytes(previous, oldPrev); else File.Delete(previous); } catch {}
             try { if (oldUpd != null) File.WriteAllBytes(upd, oldUpd); else File.Delete(upd); } catch {}
-            try { if (oldIpv != null) File.WriteAllBytes(ipv, oldIpv); else File.Delete(ipv); } catch {}
+            try { if (oldInfoPrevious != null) File.WriteAllBytes(infoPrevious, oldInfoPrevious); else File.Delete(infoPrevious); } catch {}
             try { Directory.Delete(bakTmp, true); } catch {}
             return Resp.Text(500, "Nothing was changed: " + e.Message);
         }
@@ -346,11 +345,11 @@ internal sealed partial class Backend
     private static byte[]? ChannelGet(string? v, string file)
     {
         if (ChannelTest is not null) return ChannelTest(v, file);
-        foreach (var ox in Channel)
+        foreach (var channel in Channel)
         {
             try
             {
-                using var r = ChannelHttp.GetAsync(ox + "/v1/release/" + v + "/" + file).GetAwaiter().GetResult();
+                using var r = ChannelHttp.GetAsync(channel + "/v1/release/" + v + "/" + file).GetAwaiter().GetResult();
                 if (r.StatusCode == System.Net.HttpStatusCode.NotFound) return null;   // No hay esta copia en este canal: no recaer en el otro
                 if (r.IsSuccessStatusCode) return r.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
             }
@@ -397,7 +396,7 @@ internal sealed partial class Backend
         {
             // Latin1 maps every byte to one char, so any binary decodes without error. The number
             // needs a NUL on both sides: "\0" + "12.2.2" + "\0" gives "12.2.2".
-            var hits = Regex.Matches(System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(file)), @"\x00(\d+\.\d+\.\d+)\x00").Select(m => m.Groups[1].Value).Distinct().ToList();
+            var hits = Regex.Matches(Encoding.Latin1.GetString(File.ReadAllBytes(file)), @"\x00(\d+\.\d+\.\d+)\x00").Select(m => m.Groups[1].Value).Distinct().ToList();
             return hits.Count == 1 ? hits[0] : "";
         }
         catch { return ""; }
@@ -467,7 +466,7 @@ internal sealed partial class Backend
         bool same = source != null && own.Length > 0 && Sha(Path.Combine(source, Win64Tail, mainRel)) == own;
         // Shows SessionOf's value when it is non-empty, otherwise the root.
         string? hostPath = source != null ? SessionOf(source) is { Length: > 0 } host ? host : source : null;
-        var files1 = new List<VFile>();
+        var checkedFiles = new List<VFile>();
         foreach (var x in files)
         {
             var st = StateOf(Path.Combine(pd, x));
@@ -475,7 +474,7 @@ internal sealed partial class Backend
             // are expected to differ.
             if (st == "ok" && source != null && same && Sha(Path.Combine(pd, x)) != Sha(Path.Combine(source, Win64Tail, x))) st = "different";
             // A source path is given only for files that are not ok.
-            files1.Add(new VFile(x, st, st == "ok" || source == null ? null : Path.Combine(source, Win64Tail, x), st == "ok" ? null : hostPath));
+            checkedFiles.Add(new VFile(x, st, st == "ok" || source == null ? null : Path.Combine(source, Win64Tail, x), st == "ok" ? null : hostPath));
         }
         var detail = source == null
             ? "No other server on this PC has a good copy to compare with."
@@ -483,6 +482,6 @@ internal sealed partial class Backend
             : own.Length == 0
                 ? "Its own " + Path.GetFileName(mainRel) + " is missing or damaged, so its version is not known: the files come from " + hostPath + "."
                 : "Compared with " + hostPath + " (another version: only missing or damaged files are offered).";
-        return new VPart(id, "", detail, files1);
+        return new VPart(id, "", detail, checkedFiles);
     }
 }
