@@ -14,16 +14,16 @@ namespace ChestGUIEditorHost;
 
 sealed partial class Backend
 {
-    ///: the server files next to the copy they were made from: found? damaged? something else?
+    // The server files next to the copy they were made from: found? damaged? something else?
     internal VServer Verify(string root)
     {
         var parts = new List<VPart>();
-        var me = Path.Combine(root, Win64Tail);
+        var win64 = Path.Combine(root, Win64Tail);
 
         if (HasAsaApi(root)) parts.Add(CheckCopied("AsaApi", root, AsaApiFiles, @"ArkApi\AsaApi.dll"));
         // Permissions is checked only when its folder exists. A server without it reports no such
         // part.
-        if (Directory.Exists(Path.Combine(me, @"ArkApi\Plugins\Permissions")))
+        if (Directory.Exists(Path.Combine(win64, @"ArkApi\Plugins\Permissions")))
             parts.Add(CheckCopied("Permissions", root, PermissionsFiles, @"ArkApi\Plugins\Permissions\Permissions.dll"));
 
         var plugin = Path.Combine(root, ServerTail);
@@ -64,7 +64,7 @@ sealed partial class Backend
             }
 
             // the editor's own install folder is a source for missing files only when it holds the same release
-            var have = InstallSource != null && File.Exists(Path.Combine(InstallSource, "ChestGUI.dll")) && version.Length > 0
+            var sameRelease = InstallSource != null && File.Exists(Path.Combine(InstallSource, "ChestGUI.dll")) && version.Length > 0
                 && DllVersion(Path.Combine(InstallSource, "ChestGUI.dll")) == version;
 
             var files = new List<VFile>();
@@ -105,16 +105,16 @@ sealed partial class Backend
             files.Add(new VFile(rel + "ChestGUI.dll", state, null, state is "missing" or "empty" or "damaged" && version.Length > 0 ? "the signed update channel (" + version + ")" : null));
             // The first name in ChestGUIFiles is skipped because the dll entry was added above.
             // The list must keep the dll first.
-            foreach (var rn in ChestGUIFiles.Skip(1))
+            foreach (var name in ChestGUIFiles.Skip(1))
             {
-                var s = StateOf(Path.Combine(plugin, rn));
+                var s = StateOf(Path.Combine(plugin, name));
                 // The install folder is offered as a source only when it holds the same release
-                // (see have above).
-                files.Add(new VFile(rel + rn, s, s != "ok" && have ? Path.Combine(InstallSource, rn) : null, s != "ok" && have ? "this editor's folder (" + version + ")" : null));
+                // (see sameRelease above).
+                files.Add(new VFile(rel + name, s, s != "ok" && sameRelease ? Path.Combine(InstallSource, name) : null, s != "ok" && sameRelease ? "this editor's folder (" + version + ")" : null));
             }
             // The dll entry is skipped because it never comes from the install folder. Only the
             // other files need an editor of the same release.
-            if (files.Skip(1).Any(x => x.State != "ok") && !have)
+            if (files.Skip(1).Any(x => x.State != "ok") && !sameRelease)
                 note = note + (note.Length > 0 ? " " : "") + "Missing files can only come from an editor of the same version: update ChestGUI on this server and they come back.";
             parts.Add(new VPart("ChestGUI", version, note, files));
         }
@@ -127,8 +127,8 @@ sealed partial class Backend
     {
         if (want.Count == 0) return Resp.Text(400, "Tick the files to restore.");
         if (Runs(root)) return Resp.Text(400, "This server is running. Stop it first: Windows keeps the program files locked while it runs.");
-        var walked = LinkedFolder(root);
-        if (walked != null) return Resp.Text(400, "This folder is a link to another place, so the editor does not copy into it: " + walked);
+        var linked = LinkedFolder(root);
+        if (linked != null) return Resp.Text(400, "This folder is a link to another place, so the editor does not copy into it: " + linked);
 
         // The ticked names are checked against a fresh Verify, not the earlier one. A file that
         // became fine, or lost its healthy copy, since the page last checked is refused.
@@ -203,11 +203,11 @@ sealed partial class Backend
         }
         // the config and the examples come from the install's defaults/ folder when it has one, else from the install itself
         var editor = EditorOf(src);
-        var idex = HasDefaults(src) ? Path.Combine(src, "defaults") : src;
+        var configFrom = HasDefaults(src) ? Path.Combine(src, "defaults") : src;
         Directory.CreateDirectory(dst);
         foreach (var n in ProgramFiles) One(Path.Combine(src, n), Path.Combine(dst, n));
-        One(Path.Combine(idex, "config.json"), Path.Combine(dst, "config.json"));
-        var ex = Path.Combine(idex, "examples");
+        One(Path.Combine(configFrom, "config.json"), Path.Combine(dst, "config.json"));
+        var ex = Path.Combine(configFrom, "examples");
         if (Directory.Exists(ex)) foreach (var f in Directory.EnumerateFiles(ex, "*.json")) One(f, Path.Combine(dst, "examples", Path.GetFileName(f)));
         var license = Path.Combine(dst, "license.json");
         // license.json is written only when absent, so a server's own license is never replaced.
@@ -216,9 +216,9 @@ sealed partial class Backend
         {
             One(editor, Path.Combine(dst, "ChestGUI-Editor.exe"));
             // The defaults copy is made only when the install had a defaults folder of its own.
-            if (idex != src)
+            if (configFrom != src)
             {
-                One(Path.Combine(idex, "config.json"), Path.Combine(dst, @"defaults\config.json"));
+                One(Path.Combine(configFrom, "config.json"), Path.Combine(dst, @"defaults\config.json"));
                 if (Directory.Exists(ex)) foreach (var f in Directory.EnumerateFiles(ex, "*.json")) One(f, Path.Combine(dst, @"defaults\examples", Path.GetFileName(f)));
             }
         }
@@ -281,23 +281,23 @@ sealed partial class Backend
     /// </summary>
     List<Part> PartsFor(string root)
     {
-        var a = new PartsBuilder();
-        a.root = root;
-        a.Owner = this;
-        a.res = new List<Part>();
-        a.Cluster = ClusterOfRoot(a.root);
-        a.main = MainRoot();
+        var builder = new PartsBuilder();
+        builder.root = root;
+        builder.Owner = this;
+        builder.res = new List<Part>();
+        builder.Cluster = ClusterOfRoot(builder.root);
+        builder.main = MainRoot();
         // OrderBy on a bool puts false first. The main server comes first, then servers of the
         // same cluster, then servers of the same build, then the rest in path order.
-        a.from = _found.Where(a.IsOtherExistingRoot)
-            .OrderBy(a.IsNotMainRoot)
-            .ThenBy(a.IsOtherCluster)
-            .ThenBy(a.IsOtherBuild)
+        builder.from = _found.Where(builder.IsOtherExistingRoot)
+            .OrderBy(builder.IsNotMainRoot)
+            .ThenBy(builder.IsOtherCluster)
+            .ThenBy(builder.IsOtherBuild)
             .ThenBy(r => r, StringComparer.OrdinalIgnoreCase).ToList();
 
         // AsaApi and the supported plugins, each from another server that has them, with their settings blanked
-        if (!HasAsaApi(a.root))
-            a.AddFirstFound("AsaApi", r =>
+        if (!HasAsaApi(builder.root))
+            builder.AddFirstFound("AsaApi", r =>
             {
                 var rd = Path.Combine(r, Win64Tail);
                 var need = new[] { "AsaApiLoader.exe", @"ArkApi\AsaApi.dll" };
@@ -311,8 +311,8 @@ sealed partial class Backend
                 return parts;
             });
         foreach (var name in new[] { "Permissions", "ArkShop" })
-            if (!HasPlugin(a.root, name))
-                a.AddFirstFound(name, r =>
+            if (!HasPlugin(builder.root, name))
+                builder.AddFirstFound(name, r =>
                 {
                     var dir = Path.Combine(r, Win64Tail, @"ArkApi\Plugins", name);
                     if (!File.Exists(Path.Combine(dir, name + ".dll"))) return new();
@@ -323,7 +323,7 @@ sealed partial class Backend
                     if (BlankSettings(Path.Combine(dir, "config.json")) is { } settings) parts.Add(new PartFile(here + "config.json", null, settings));
                     return parts;
                 });
-        return a.res;
+        return builder.res;
     }
 
     /// <summary>AsaApi's own switches out of its config.json, their texts blanked, as the text of a new config.json; null when there are none or the file cannot be read.</summary>
