@@ -76,7 +76,7 @@ internal sealed partial class Backend
     /// Library roots: the supplied discovery starts when there are any, otherwise the Steam
     /// library folders and every fixed drive's AMP instance folder.
     /// </summary>
-    private IEnumerable<(string dir, int dw)> Libraries()
+    private IEnumerable<(string dir, int depth)> Libraries()
     {
         if (DiscoverStarts != null)
         {
@@ -106,12 +106,12 @@ internal sealed partial class Backend
     }
     private IEnumerable<string> MachineStarts()
     {
-        IEnumerable<string> oracle = NamedRoots().Concat(Libraries().Select(l => l.dir));
+        IEnumerable<string> known = NamedRoots().Concat(Libraries().Select(l => l.dir));
         // Whole fixed drives are added only when no discovery starts are supplied.
-        IEnumerable<string> bare = DiscoverStarts != null ? Enumerable.Empty<string>() : FixedDrives();
-        return oracle.Concat(bare);
+        IEnumerable<string> drives = DiscoverStarts != null ? Enumerable.Empty<string>() : FixedDrives();
+        return known.Concat(drives);
     }
-    private IEnumerable<(string dir, int dw)> NearStarts()
+    private IEnumerable<(string dir, int depth)> NearStarts()
     {
         string exeDir = ExePath == null ? null : Path.GetDirectoryName(Norm(ExePath));
         string own = RootAbove(exeDir) ?? (_plugin == null ? null : RootOf(_plugin));
@@ -126,7 +126,7 @@ internal sealed partial class Backend
         // Neighbours of every named root come last, after the libraries.
         foreach (string d in named) foreach (var a in Around(d)) yield return a;
     }
-    private static IEnumerable<(string dir, int dw)> Around(string dir)
+    private static IEnumerable<(string dir, int depth)> Around(string dir)
     {
         for (int up = 1; up <= 3; up++)
         {
@@ -138,18 +138,18 @@ internal sealed partial class Backend
             yield return (dir, Path.GetPathRoot(dir) == dir ? 2 : Math.Min(up + 1, 3));
         }
     }
-    private static void Walk(Hunt h, IEnumerable<(string dir, int dw)> starts)
+    private static void Walk(Hunt h, IEnumerable<(string dir, int depth)> starts)
     {
-        var q = new Queue<(string dir, int dw)>();
+        var q = new Queue<(string dir, int depth)>();
         foreach (var s in starts) q.Enqueue(s);
         while (q.Count > 0)
         {
             // A spent budget STOPS everything and says so.
             if (h.Budget <= 0 || h.Clock.Elapsed.TotalSeconds >= h.Seconds) { h.Truncated = true; return; }
-            var (d, dw) = q.Dequeue();
+            var (d, depth) = q.Dequeue();
             // A directory is visited again only when it arrives with a larger depth than before,
             // so the largest remaining depth that reaches it wins.
-            if (h.Seen.TryGetValue(d, out int prev) && prev >= dw) continue;
+            if (h.Seen.TryGetValue(d, out int prev) && prev >= depth) continue;
             h.Budget--;
             // A root is a leaf: what is under it is a plugin tree, never another server.
             if (IsRoot(d))
@@ -159,10 +159,10 @@ internal sealed partial class Backend
                 h.Seen[d] = int.MaxValue;
                 continue;
             }
-            h.Seen[d] = dw;
+            h.Seen[d] = depth;
             // At depth 0 the directory is recorded and checked as a root, but its children are
             // never listed.
-            if (dw <= 0) continue;
+            if (depth <= 0) continue;
             try
             {
                 foreach (var e in new DirectoryInfo(d).EnumerateDirectories())
@@ -171,7 +171,7 @@ internal sealed partial class Backend
                     // Reparse points are not followed, so junctions and symlinks cannot loop the
                     // walk or count a tree twice.
                     if ((e.Attributes & FileAttributes.ReparsePoint) != 0) continue;
-                    q.Enqueue((e.FullName, dw - 1));
+                    q.Enqueue((e.FullName, depth - 1));
                 }
             }
             catch { }
@@ -215,14 +215,14 @@ internal sealed partial class Backend
         {
             // The exe list and process count are cached for two seconds under _procGate and
             // replaced together, so callers never pair an old list with a new count.
-            if (DateTime.UtcNow - _procs.Item1 > TimeSpan.FromSeconds(2))
+            if (DateTime.UtcNow - _procs.At > TimeSpan.FromSeconds(2))
             {
                 int n = 0;
                 foreach (var p in Process.GetProcessesByName("ArkAscendedServer")) using (p) n++;
                 _procs = (DateTime.UtcNow, RunningServerExes(), n);
             }
-            exes = _procs.Item2;
-            count = _procs.Item3;
+            exes = _procs.Exes;
+            count = _procs.Count;
         }
         string root = RootOf(plugin);
         if (root == null) return null;
@@ -454,7 +454,6 @@ internal sealed partial class Backend
         catch { }
         return "";
     }
-    // ------------------------------------------------------------------ building
     private JsonObject Describe(string p, bool include)
     {
         // status.json is the plugin's own account of itself.
@@ -471,15 +470,15 @@ internal sealed partial class Backend
         int sh = Array.FindIndex(parts, x => string.Equals(x, "ShooterGame", StringComparison.OrdinalIgnoreCase));
         // If the folder above ShooterGame is all digits, the name comes from three levels up:
         // C:\g\MyServer\x\7\ShooterGame\... gives MyServer.
-        string statusName = sh >= 3 && parts[sh - 1].All(char.IsDigit) ? parts[sh - 3] : (sh >= 1 ? parts[sh - 1] : Path.GetFileName(p.TrimEnd('\\')));
+        string instanceName = sh >= 3 && parts[sh - 1].All(char.IsDigit) ? parts[sh - 3] : (sh >= 1 ? parts[sh - 1] : Path.GetFileName(p.TrimEnd('\\')));
         // Empty when there is no ShooterGame segment, which leaves map, cluster, session and ark
         // empty.
         string install = sh >= 1 ? string.Join('\\', parts[..sh]) : "";
         // A status map holding the text "null" counts as absent; off is true only when the .off
         // file exists without ChestGUI.dll.
-        var o = new JsonObject
+        return new JsonObject
         {
-            ["path"] = p, ["name"] = statusName, ["include"] = include,
+            ["path"] = p, ["name"] = instanceName, ["include"] = include,
             ["version"] = ServerVersion(p), ["outdated"] = Outdated(p),
             ["previous"] = File.Exists(Path.Combine(p, "ChestGUI.dll.previous")),
             ["waiting"] = File.Exists(Path.Combine(p, "ChestGUI.dll.ArkApi")) ? DllVersion(Path.Combine(p, "ChestGUI.dll.ArkApi")) : "",
@@ -494,7 +493,6 @@ internal sealed partial class Backend
             ["switch"] = ReadSwitch(p),
             ["up"] = ServerUp(p)
         };
-        return o;
     }
     internal static string DraftDir { get; set; }
     /// <summary>
@@ -536,9 +534,9 @@ internal sealed partial class Backend
     {
         string u = url.TrimEnd('/');
         if (u.EndsWith("/update")) u = u[..^7].TrimEnd('/');
-        var made = Uri.TryCreate(u, UriKind.Absolute, out Uri base0) ? base0 : null;
-        if (made == null || made.UserInfo.Length > 0 || (made.Scheme != "https" && !(made.Scheme == "http"
-            && (made.Host == "127.0.0.1" || made.Host == "localhost") && !made.IsDefaultPort)))
+        var uri = Uri.TryCreate(u, UriKind.Absolute, out Uri parsed) ? parsed : null;
+        if (uri == null || uri.UserInfo.Length > 0 || (uri.Scheme != "https" && !(uri.Scheme == "http"
+            && (uri.Host == "127.0.0.1" || uri.Host == "localhost") && !uri.IsDefaultPort)))
             throw new RelErr(400, "the update address must be https://");
         // Returns the trimmed text, not the Uri's canonical form.
         return u;

@@ -45,7 +45,7 @@ internal sealed partial class Backend
         // A missing stream counts as empty, not as refused.
         if (s is null) return Array.Empty<byte>();
         // A declared size over the ceiling is refused before anything is read.
-        if (declared > 16 * 1024 * 1024) return null;
+        if (declared > MaxBody) return null;
         using var mem = new MemoryStream();
         var buf = new byte[64 * 1024];
         int got;
@@ -54,7 +54,7 @@ internal sealed partial class Backend
             mem.Write(buf, 0, got);
             // This is checked after each write, so at most one 64 KiB buffer past the 16 MiB
             // ceiling is held before refusal.
-            if (mem.Length > 16 * 1024 * 1024) return null;
+            if (mem.Length > MaxBody) return null;
         }
         return mem.ToArray();
     }
@@ -122,7 +122,7 @@ internal sealed partial class Backend
         { "ChestGUI.dll", "PluginInfo.json", "libmariadb.dll", "LGPL-2.1.txt", "README.md", "LICENSE.txt", "THIRD-PARTY-NOTICES.txt", "AI-DISCLOSURE.txt" };
     private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 
-    private static (DateTime At, List<string> Ours, int Stray) _procs = (DateTime.MinValue, new(), 0);
+    private static (DateTime At, List<string> Exes, int Count) _procs = (DateTime.MinValue, new(), 0);
     private static readonly object _procGate = new();
     internal static Func<string, bool?> ServerUp = ServerUpNow;
 
