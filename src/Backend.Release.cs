@@ -68,19 +68,19 @@ internal sealed partial class Backend
             }
             catch { continue; }
             var l = doc?["latest"] as JsonObject;
-            var sv = (l?["v"] as JsonValue)?.TryGetValue<string>(out var lv) == true ? lv : null;
-            var sn = (l?["editor"] as JsonValue)?.TryGetValue<string>(out var ln) == true ? ln : null;
+            var version = (l?["v"] as JsonValue)?.TryGetValue<string>(out var lv) == true ? lv : null;
+            var editor = (l?["editor"] as JsonValue)?.TryGetValue<string>(out var ln) == true ? ln : null;
             // Without a usable version only the url is returned, so the caller sees no release.
-            if (!IsVersionText(sv)) return new JsonObject { ["url"] = b };
+            if (!IsVersionText(version)) return new JsonObject { ["url"] = b };
             // A missing, malformed or older editor version is raised to the plugin's.
-            if (!IsVersionText(sn) || NewerVersion(sv, sn)) sn = sv;
+            if (!IsVersionText(editor) || NewerVersion(version, editor)) editor = version;
             var r = new JsonObject
             {
                 ["url"] = b,
-                ["v"] = sv,
-                ["editor"] = sn,
+                ["v"] = version,
+                ["editor"] = editor,
                 ["notes"] = ReadSafeText(l["notes"]),
-                ["editorNotes"] = sn == sv ? "" : ReadSafeText(l["editorNotes"])
+                ["editorNotes"] = editor == version ? "" : ReadSafeText(l["editorNotes"])
             };
             // Only a JSON true counts; the string "true" or a missing field gives false.
             r["urgent"] = (l["urgent"] as JsonValue)?.TryGetValue<bool>(out var ug) == true && ug;
@@ -190,20 +190,20 @@ internal sealed partial class Backend
             var v = (string)m["v"];
             // An equal version is refused too.
             if (!NewerVersion(v, EditorVersion)) return Resp.Text(409, "the editor already runs " + EditorVersion + ": " + v + " is not newer");
-            if ((string)m["zip"] is not { } zh || !Regex.IsMatch(zh, @"^[0-9a-fA-F]{64}$") || m["zipSize"] == null)
+            if ((string)m["zip"] is not { } zipSha || !Regex.IsMatch(zipSha, @"^[0-9a-fA-F]{64}$") || m["zipSize"] == null)
                 return Resp.Text(409, "this release cannot update the editor; download the zip");
-            var zs = (long)m["zipSize"];
+            var zipSize = (long)m["zipSize"];
             // 200 MiB matches the cap given to Fetch below.
-            if (zs < 1 || zs > 200 * 1024 * 1024) return Resp.Text(502, "the signed manifest has a wrong zip size");
-            var zz = Fetch(b + "/v1/release/" + v + "/ChestGUI-" + v + ".zip", 200 * 1024 * 1024, 600);
-            if (zz.LongLength != zs || !Sha256Hex(zz).Equals(zh, StringComparison.OrdinalIgnoreCase))
+            if (zipSize < 1 || zipSize > 200 * 1024 * 1024) return Resp.Text(502, "the signed manifest has a wrong zip size");
+            var zip = Fetch(b + "/v1/release/" + v + "/ChestGUI-" + v + ".zip", 200 * 1024 * 1024, 600);
+            if (zip.LongLength != zipSize || !Sha256Hex(zip).Equals(zipSha, StringComparison.OrdinalIgnoreCase))
                 return Resp.Text(502, "the downloaded zip does not match the signed manifest; nothing was changed");
             var into = ExePath + ".new";
             var keep = ExePath + ".old";
             try
             {
                 byte[] exeBytes;
-                using (var za = new ZipArchive(new MemoryStream(zz)))
+                using (var za = new ZipArchive(new MemoryStream(zip)))
                 {
                     // The exe may sit in a ChestGUI folder or at the zip's root.
                     var entry = za.GetEntry("ChestGUI/ChestGUI-Editor.exe") ?? za.GetEntry("ChestGUI-Editor.exe");
@@ -222,7 +222,6 @@ internal sealed partial class Backend
                 // Written complete and flushed through to the disk before the apphost is ever touched,
                 // and only with a second process about to relaunch it: a half-written apphost can never
                 // be left at the editor's path.
-                Resp r = Resp.Json(200, "{\"restarting\":true}");
                 var was = ExePath;
                 var start = Relaunch;
                 // FileShare.Delete is needed because the file is moved to ExePath below while this
@@ -245,7 +244,7 @@ internal sealed partial class Backend
                     catch { File.Move(keep, ExePath); File.Delete(ExePath + ".trial"); throw; }
                 }
                 try { start(was, ""); }
-                catch (Exception wePlane)
+                catch (Exception e)
                 {
                     // A relaunch that throws undoes the swap in reverse: the new apphost goes back
                     // to .new, the old one back to the editor's path, then the marker and the new
@@ -254,11 +253,11 @@ internal sealed partial class Backend
                     File.Move(keep, was);
                     File.Delete(was + ".trial");
                     File.Delete(into);
-                    try { File.WriteAllText(was + ".update-error.txt", wePlane.ToString()); } catch { }
-                    return Resp.Text(500, "the editor was not updated: the new version could not be started, the old one stays (" + wePlane.Message + ")");
+                    try { File.WriteAllText(was + ".update-error.txt", e.ToString()); } catch { }
+                    return Resp.Text(500, "the editor was not updated: the new version could not be started, the old one stays (" + e.Message + ")");
                 }
                 // Success is answered only after the relaunch call has returned without throwing.
-                return r;
+                return Resp.Json(200, "{\"restarting\":true}");
             }
             catch (Exception x)
             {
@@ -276,13 +275,13 @@ internal sealed partial class Backend
         var seg = v.Split('.');
         // Three parts fold into two, e.g. "1.2.3" gives "1.23" and "2.10.5" gives "2.105"; two
         // parts stay as given; any other count gives "", which the next check turns into null.
-        var yy = seg.Length == 3 ? seg[0] + "." + seg[1] + seg[2] : seg.Length == 2 ? v : "";
-        if (!Regex.IsMatch(yy, @"^\d+\.\d+$")) return null;
+        var folded = seg.Length == 3 ? seg[0] + "." + seg[1] + seg[2] : seg.Length == 2 ? v : "";
+        if (!Regex.IsMatch(folded, @"^\d+\.\d+$")) return null;
         var p = new Regex("(\"Version\"\\s*:\\s*)\"?[0-9.]+\"?");
         if (!p.IsMatch(text)) return null;
         // Only the first "Version" is replaced, and the value is written without quotes, e.g.
         // "Version": "1.0" becomes "Version": 1.23.
-        return p.Replace(text, m => m.Groups[1].Value + yy, 1);
+        return p.Replace(text, m => m.Groups[1].Value + folded, 1);
     }
 
     // Moves the version in the folder's PluginInfo.json to v and keeps the text before it, at the
@@ -319,10 +318,10 @@ internal sealed partial class Backend
             && LinkedFolder(p[..^ServerTail.Length].TrimEnd('\\')) is { } trail)
             return Resp.Text(409, "a folder on the way is a link to another place: nothing is written through it (" + trail + ")");
         // Nor through a file link at any of the names written below.
-        foreach (var pw in new[] { dll, dll + ".previous", stage, dll + ".download", Path.Combine(p, "update.json"),
+        foreach (var file in new[] { dll, dll + ".previous", stage, dll + ".download", Path.Combine(p, "update.json"),
                      Path.Combine(p, "PluginInfo.json"), Path.Combine(p, "PluginInfo.json.previous") })
-            if (File.Exists(pw) && new FileInfo(pw).Attributes.HasFlag(FileAttributes.ReparsePoint))
-                return Resp.Text(409, Path.GetFileName(pw) + " is a link to another place: nothing is written through it");
+            if (File.Exists(file) && new FileInfo(file).Attributes.HasFlag(FileAttributes.ReparsePoint))
+                return Resp.Text(409, Path.GetFileName(file) + " is a link to another place: nothing is written through it");
 
         try
         {
@@ -361,31 +360,31 @@ internal sealed partial class Backend
             var prevOff = new JsonArray();
             try
             {
-                var at = JsonNode.Parse(File.ReadAllText(Path.Combine(p, "status.json")));
+                var status = JsonNode.Parse(File.ReadAllText(Path.Combine(p, "status.json")));
                 // With no readable version, "unknown" leaves PluginInfo.json.previous as the
                 // current text.
-                from = (string)at?["version"] ?? "unknown";
+                from = (string)status?["version"] ?? "unknown";
                 // featuresOff is read as an object's keys or as an array; an unreadable status only
                 // means nothing is carried over.
-                if (at?["featuresOff"] is JsonObject offs) foreach (var kv in offs) prevOff.Add(kv.Key);
-                else if (at?["featuresOff"] is JsonArray offAr) foreach (var o in offAr) prevOff.Add((string)o);
+                if (status?["featuresOff"] is JsonObject offs) foreach (var kv in offs) prevOff.Add(kv.Key);
+                else if (status?["featuresOff"] is JsonArray offAr) foreach (var o in offAr) prevOff.Add((string)o);
             }
             catch { }
             // The previous dll and update.json are in their final place before the new dll is staged.
             AtomicWrite(dll + ".previous", old);
-            var known = new JsonObject { ["v"] = v, ["sha256"] = sha, ["from"] = from, ["prevSha256"] = Sha256Hex(old), ["prevOff"] = prevOff };
-            AtomicWrite(Path.Combine(p, "update.json"), Encoding.UTF8.GetBytes(known.ToJsonString()));
+            var update = new JsonObject { ["v"] = v, ["sha256"] = sha, ["from"] = from, ["prevSha256"] = Sha256Hex(old), ["prevOff"] = prevOff };
+            AtomicWrite(Path.Combine(p, "update.json"), Encoding.UTF8.GetBytes(update.ToJsonString()));
             // The gate before the point of no return: a server that started while the dll was being
             // fetched must not have its dll given way to under its own feet.
             if (DllBusy(dll)) return Resp.Text(409, "the server started meanwhile: update it through ChestGUI itself");
 
-            var apply = dll + ".download";
+            var download = dll + ".download";
             // The bytes go under a temporary name first, so the stage name only ever appears by a
             // rename of a complete file.
-            WriteDurable(apply, bytes);
+            WriteDurable(download, bytes);
             // Without overwrite this move throws if the stage name is taken; an older stage was
             // deleted above.
-            File.Move(apply, stage);
+            File.Move(download, stage);
             // PluginInfo.json follows the staged version.
             KeepPluginInfo(p, from, v);
             return Resp.Json(200, new JsonObject { ["staged"] = true, ["v"] = v }.ToJsonString());
