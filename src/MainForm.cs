@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -242,7 +241,7 @@ internal sealed class MainForm : Form
             {
                 // Runs off the window thread under a deferral; the engine keeps pumping
                 // its events until the response is finished.
-                string method = e.Request.Method; var wait = e.GetDeferral();
+                string method = e.Request.Method; var deferral = e.GetDeferral();
                 try
                 {
                     Backend.Resp r = await Task.Run(() => _backend.Handle(method, path, headers, body));
@@ -251,7 +250,7 @@ internal sealed class MainForm : Form
                     if (!IsDisposed) e.Response = Make(r.Status, r.ContentType, r.Body);
                 }
                 catch { }
-                finally { try { wait.Complete(); } catch { } }
+                finally { try { deferral.Complete(); } catch { } }
                 return;
             }
             // Requests that are not slow run synchronously on the window thread.
@@ -361,9 +360,8 @@ internal sealed class MainForm : Form
     // server's keep-alive plus a plain message.
     void Fallback(Exception e)
     {
-        // The code is shown as eight hex digits, e.g. an HResult of -1 prints as FFFFFFFF.
-        int code = (e is COMException ce) ? ce.HResult : e.HResult;
-        string why = e.GetType().Name + ": " + e.Message + " (HRESULT 0x" + code.ToString("X8") + ")";
+        // The HResult is shown as eight hex digits, e.g. -1 prints as FFFFFFFF.
+        string why = e.GetType().Name + ": " + e.Message + " (HRESULT 0x" + e.HResult.ToString("X8") + ")";
         Log("WebView2 could not start: " + e);
         _server = LocalServer.Start(_assets, _backend, Log);
         // A null server means the editor could not be served locally either, so only the message
